@@ -54,5 +54,19 @@ namespace LanmeLio.CrashAnalyzer.Tests {
                 File.Delete(file);
             }
         }
+
+        [Fact]
+        public void FailedReadReachesTheFailurePathOnTheWindowThread() {
+            using (var w = new AppWindow(MarkStyle.Crash)) {
+                w.Show();
+                Exception seen = null;
+                int thread = 0;
+                w.RunAsync<ScanResult>(() => throw new InvalidOperationException("log service stopped"), r => { },
+                    e => { seen = e; thread = System.Threading.Thread.CurrentThread.ManagedThreadId; });
+                PumpUntil(() => seen != null);
+                Assert.Equal("log service stopped", seen.Message);
+                Assert.Equal(System.Threading.Thread.CurrentThread.ManagedThreadId, thread);
+            }
+        }
     }
 }
