@@ -211,9 +211,11 @@ namespace LanmeLio.CrashAnalyzer {
         public string RamText {
             get {
                 var parts = new List<string>();
-                if (RamTotalBytes > 0) parts.Add(Math.Round(RamTotalBytes / GiB).ToString(CultureInfo.InvariantCulture) + " GB");
+                double gb = Math.Round(RamTotalBytes / GiB);
+                if (RamTotalBytes > 0) parts.Add(gb.ToString(CultureInfo.InvariantCulture) + " GB");
                 if (RamType != null) parts.Add(RamType + (RamSpeed > 0 ? "-" + RamSpeed.ToString(CultureInfo.InvariantCulture) : ""));
-                if (RamModules > 1 && RamModuleGb > 0) parts.Add("(" + RamModules + " × " + RamModuleGb + " GB)");
+                // RamModuleGb is the largest module: "N × X GB" only when the modules are alike.
+                if (RamModules > 1 && RamModuleGb > 0 && RamModules * RamModuleGb == gb) parts.Add("(" + RamModules + " × " + RamModuleGb + " GB)");
                 return parts.Count > 0 ? string.Join(" ", parts.ToArray()) : null;
             }
         }

@@ -2,8 +2,8 @@
 // Windows. A log is read from <folder>/<log name>.xml, where <folder> is named by the environment
 // variable WINDOWS_STANDIN_DIR: the Event elements that `wevtutil qe System /f:RenderedXml`
 // writes on Windows, one after another. The query's XPath is evaluated on each event: element
-// steps with predicates, @attributes, and/or/parentheses, comparisons, and
-// timediff(@SystemTime) measured from now in milliseconds.
+// steps with predicates, @attributes, and/or/parentheses, = and <= against a 'text' or whole-number
+// literal, and timediff(@SystemTime) measured from now in milliseconds.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -18,19 +18,16 @@ namespace System.Diagnostics.Eventing.Reader
     public enum PathType
     {
         LogName = 1,
-        FilePath = 2,
     }
 
     public class EventLogException : Exception
     {
-        public EventLogException() { }
         public EventLogException(string message) : base(message) { }
         public EventLogException(string message, Exception innerException) : base(message, innerException) { }
     }
 
     public class EventLogNotFoundException : EventLogException
     {
-        public EventLogNotFoundException() { }
         public EventLogNotFoundException(string message) : base(message) { }
     }
 
@@ -39,12 +36,10 @@ namespace System.Diagnostics.Eventing.Reader
         public EventLogQuery(string path, PathType pathType, string query)
         {
             Path = path;
-            PathType = pathType;
             Query = query;
         }
 
         internal string Path { get; }
-        internal PathType PathType { get; }
         internal string Query { get; }
         public bool ReverseDirection { get; set; }
     }
@@ -141,14 +136,10 @@ namespace System.Diagnostics.Eventing.Reader
 
         private static XElement Load(EventLogQuery q)
         {
-            string file = q.Path;
-            if (q.PathType == PathType.LogName)
-            {
-                string dir = Environment.GetEnvironmentVariable("WINDOWS_STANDIN_DIR");
-                if (string.IsNullOrEmpty(dir))
-                    throw new EventLogNotFoundException("The specified channel could not be found (WINDOWS_STANDIN_DIR is not set).");
-                file = System.IO.Path.Combine(dir, q.Path + ".xml");
-            }
+            string dir = Environment.GetEnvironmentVariable("WINDOWS_STANDIN_DIR");
+            if (string.IsNullOrEmpty(dir))
+                throw new EventLogNotFoundException("The specified channel could not be found (WINDOWS_STANDIN_DIR is not set).");
+            string file = System.IO.Path.Combine(dir, q.Path + ".xml");
             if (!File.Exists(file))
                 throw new EventLogNotFoundException("The specified channel could not be found (" + file + " does not exist).");
             // The export is a run of Event elements with no single root, so one is added.
@@ -178,7 +169,7 @@ namespace System.Diagnostics.Eventing.Reader
         private XPathFilter(string text, DateTime nowUtc)
         {
             now = nowUtc;
-            var m = Regex.Match(text, @"\G\s*(?:('[^']*'|""[^""]*"")|(\d+(?:\.\d+)?)|([A-Za-z_][\w.\-]*)|(<=|>=|!=|[()\[\]@=<>*]))");
+            var m = Regex.Match(text, @"\G\s*(?:('[^']*')|(\d+)|([A-Za-z_][\w.\-]*)|(<=|[()\[\]@=*]))");
             int at = 0;
             while (m.Success && m.Length > 0)
             {
@@ -298,7 +289,7 @@ namespace System.Diagnostics.Eventing.Reader
             }
 
             string op = Peek();
-            if (op != "=" && op != "!=" && op != "<" && op != "<=" && op != ">" && op != ">=")
+            if (op != "=" && op != "<=")
                 return c => values(c).Any();
             pos++;
             string lit = Peek();
@@ -307,24 +298,15 @@ namespace System.Diagnostics.Eventing.Reader
             return c => values(c).Any(v => Compare(v, op, lit));
         }
 
-        // A number literal compares numerically; a string literal compares as text for = and !=.
+        // A number literal compares numerically; a string literal compares as text for =.
         private static bool Compare(string value, string op, string lit)
         {
-            if (lit[0] == '\'' && (op == "=" || op == "!="))
-                return (value == lit.Substring(1)) == (op == "=");
+            if (lit[0] == '\'' && op == "=") return value == lit.Substring(1);
             double a, b;
             if (!double.TryParse(value.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out a) ||
                 !double.TryParse(lit.TrimStart('\''), NumberStyles.Float, CultureInfo.InvariantCulture, out b))
-                return op == "!=";
-            switch (op)
-            {
-                case "=": return a == b;
-                case "!=": return a != b;
-                case "<": return a < b;
-                case "<=": return a <= b;
-                case ">": return a > b;
-                default: return a >= b;
-            }
+                return false;
+            return op == "=" ? a == b : a <= b;
         }
     }
 }

@@ -4,15 +4,15 @@
 //   <wmi>
 //     <instance namespace="root\cimv2" class="Win32_PhysicalMemory">
 //       <Capacity type="uint64">8589934592</Capacity>
-//       <PartNumber>CMK16GX4M2B3200C16</PartNumber>
+//       <Speed type="uint32">3200</Speed>
 //     </instance>
 //   </wmi>
 //
 // One child per property. The optional type attribute is the CIM type (uint8 to uint64, sint8 to
-// sint64, real32, real64, boolean, char16, string, datetime), with [] for an array whose values
-// are <item> children; without it the value is a string. An empty element is null unless its
-// type is string or datetime. Queries of the form SELECT a, b FROM Class (or SELECT *) are run on
-// the instances of that class in the scope's namespace; a property an instance lacks reads as null.
+// sint64, real32, real64, boolean, char16, string, datetime); without it the value is a string.
+// An empty element is null unless its type is string or datetime. Queries of the form
+// SELECT a, b FROM Class are run on the instances of that class in the scope's namespace; a
+// property an instance lacks reads as null.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -27,7 +27,6 @@ namespace System.Management
 {
     public class ManagementException : Exception
     {
-        public ManagementException() { }
         public ManagementException(string message) : base(message) { }
         public ManagementException(string message, Exception innerException) : base(message, innerException) { }
     }
@@ -74,16 +73,6 @@ namespace System.Management
         internal ManagementBaseObject(List<PropertyData> props) { Properties = new PropertyDataCollection(props); }
 
         public PropertyDataCollection Properties { get; }
-
-        public object this[string propertyName]
-        {
-            get
-            {
-                var p = Properties.FirstOrDefault(x => string.Equals(x.Name, propertyName, StringComparison.OrdinalIgnoreCase));
-                if (p == null) throw new ManagementException("Not found");
-                return p.Value;
-            }
-        }
     }
 
     public class ManagementObjectCollection : IEnumerable<ManagementBaseObject>, IDisposable
@@ -109,9 +98,9 @@ namespace System.Management
         public ManagementObjectCollection Get()
         {
             var m = Regex.Match(query?.QueryString ?? "",
-                @"^\s*SELECT\s+(\*|\w+(?:\s*,\s*\w+)*)\s+FROM\s+(\w+)\s*$", RegexOptions.IgnoreCase);
+                @"^\s*SELECT\s+(\w+(?:\s*,\s*\w+)*)\s+FROM\s+(\w+)\s*$", RegexOptions.IgnoreCase);
             if (!m.Success) throw new ManagementException("Invalid query");
-            string[] wanted = m.Groups[1].Value == "*" ? null : m.Groups[1].Value.Split(',').Select(x => x.Trim()).ToArray();
+            string[] wanted = m.Groups[1].Value.Split(',').Select(x => x.Trim()).ToArray();
             string cls = m.Groups[2].Value;
             string ns = Namespace(scope?.NamespacePath);
 
@@ -125,17 +114,10 @@ namespace System.Management
                 var el = inst.Value;
                 if (!string.Equals((string)el.Attribute("class"), cls, StringComparison.OrdinalIgnoreCase)) continue;
                 var props = new List<PropertyData>();
-                if (wanted == null)
+                foreach (var w in wanted)
                 {
-                    foreach (var p in el.Elements()) props.Add(new PropertyData(p.Name.LocalName, Value(p)));
-                }
-                else
-                {
-                    foreach (var w in wanted)
-                    {
-                        var p = el.Elements().FirstOrDefault(x => string.Equals(x.Name.LocalName, w, StringComparison.OrdinalIgnoreCase));
-                        props.Add(p == null ? new PropertyData(w, null) : new PropertyData(p.Name.LocalName, Value(p)));
-                    }
+                    var p = el.Elements().FirstOrDefault(x => string.Equals(x.Name.LocalName, w, StringComparison.OrdinalIgnoreCase));
+                    props.Add(p == null ? new PropertyData(w, null) : new PropertyData(p.Name.LocalName, Value(p)));
                 }
                 found.Add(new ManagementBaseObject(props));
             }
@@ -144,16 +126,10 @@ namespace System.Management
 
         public void Dispose() { }
 
-        // "\\.\root\CIMV2", "root/cimv2" and "root\cimv2" all name one namespace.
+        // "root/CIMV2" and "root\cimv2" name one namespace.
         private static string Namespace(string path)
         {
-            string p = (path ?? "").Trim().Replace('/', '\\');
-            if (p.StartsWith(@"\\", StringComparison.Ordinal))
-            {
-                int cut = p.IndexOf('\\', 2);
-                p = cut < 0 ? "" : p.Substring(cut + 1);
-            }
-            return p.Trim('\\').ToLowerInvariant();
+            return (path ?? "").Trim().Replace('/', '\\').Trim('\\').ToLowerInvariant();
         }
 
         // Every instance in the file, keyed by its normalised namespace.
@@ -169,17 +145,6 @@ namespace System.Management
                     .Select(x => new KeyValuePair<string, XElement>(Namespace((string)x.Attribute("namespace")), x)).ToList();
             }
             catch (XmlException e) { throw new ManagementException(file + " is not valid XML: " + e.Message, e); }
-        }
-
-        private static object Value(XElement p)
-        {
-            string type = ((string)p.Attribute("type") ?? "string").Trim().ToLowerInvariant();
-            if (!type.EndsWith("[]", StringComparison.Ordinal)) return Scalar(type, p.Value, p);
-            type = type.Substring(0, type.Length - 2);
-            var items = p.Elements("item").Select(x => Scalar(type, x.Value, p)).ToList();
-            var arr = Array.CreateInstance(ClrType(type, p), items.Count);
-            for (int i = 0; i < items.Count; i++) arr.SetValue(items[i], i);
-            return arr;
         }
 
         private static Type ClrType(string type, XElement p)
@@ -203,11 +168,12 @@ namespace System.Management
             throw new ManagementException("wmi.xml: unknown type '" + type + "' for " + p.Name.LocalName);
         }
 
-        private static object Scalar(string type, string text, XElement p)
+        private static object Value(XElement p)
         {
+            string type = ((string)p.Attribute("type") ?? "string").Trim().ToLowerInvariant();
             var t = ClrType(type, p);
-            if (t == typeof(string)) return text;
-            text = text.Trim();
+            if (t == typeof(string)) return p.Value;
+            string text = p.Value.Trim();
             if (text.Length == 0) return null;
             if (t == typeof(char)) return text[0];
             if (t == typeof(bool)) return XmlConvert.ToBoolean(text.ToLowerInvariant());
@@ -222,18 +188,15 @@ namespace System.Management
     public static class ManagementDateTimeConverter
     {
         // CIM datetime "yyyyMMddHHmmss.ffffff+UUU": a time at UUU minutes east of UTC (west with
-        // '-'), returned as local time. Asterisks mark fields that are not given: the fraction
-        // then reads as zero, and an offset of *** leaves the time as it is written.
+        // '-'), returned as local time.
         public static DateTime ToDateTime(string dmtfDate)
         {
             if (dmtfDate == null || dmtfDate.Length != 25 || dmtfDate[14] != '.' || (dmtfDate[21] != '+' && dmtfDate[21] != '-'))
                 throw new ArgumentOutOfRangeException(nameof(dmtfDate));
             Func<int, int, int> num = (start, len) =>
                 int.Parse(dmtfDate.Substring(start, len), NumberStyles.None, CultureInfo.InvariantCulture);
-            string micro = dmtfDate.Substring(15, 6), offset = dmtfDate.Substring(22, 3);
-            var t = new DateTime(num(0, 4), num(4, 2), num(6, 2), num(8, 2), num(10, 2), num(12, 2), DateTimeKind.Unspecified);
-            if (micro != "******") t = t.AddTicks(num(15, 6) * 10L);
-            if (offset == "***") return DateTime.SpecifyKind(t, DateTimeKind.Local);
+            var t = new DateTime(num(0, 4), num(4, 2), num(6, 2), num(8, 2), num(10, 2), num(12, 2), DateTimeKind.Unspecified)
+                .AddTicks(num(15, 6) * 10L);
             int minutes = num(22, 3) * (dmtfDate[21] == '-' ? -1 : 1);
             return DateTime.SpecifyKind(t.AddMinutes(-minutes), DateTimeKind.Utc).ToLocalTime();
         }

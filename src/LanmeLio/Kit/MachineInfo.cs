@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Microsoft.Win32;
 
 namespace LanmeLio.Kit {
     /// <summary>Which PC this is: maker, model, Windows and processor.</summary>
@@ -82,6 +83,11 @@ namespace LanmeLio.Kit {
                 m.OsName = Wmi.Str(r, "Caption");
                 m.OsBuild = (int)(Wmi.Long(r, "BuildNumber") ?? 0);
             }
+            // WMI has no display version ("23H2"); Windows keeps it in the registry.
+            try {
+                using (RegistryKey k = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion"))
+                    if (k != null) m.OsDisplayVersion = k.GetValue("DisplayVersion") as string;
+            } catch (System.Security.SecurityException) { } catch (UnauthorizedAccessException) { } catch (System.IO.IOException) { }
             // A PC with two processors reports both; the first names the model.
             foreach (Dictionary<string, object> r in Wmi.Query(@"root\cimv2",
                 "SELECT Name, NumberOfCores, NumberOfLogicalProcessors FROM Win32_Processor", 10000)) {
