@@ -383,6 +383,9 @@ namespace LanmeLio.CrashAnalyzer {
                 case FixKind.Copy:
                     try {
                         Clipboard.SetText(f.Target);
+                        // A click while "Copied" shows copies again; the first click's timer
+                        // restores the label.
+                        if (f.ActionText == "Copied") break;
                         string old = f.ActionText;
                         // The Fix itself is changed to show "Copied" and re-rendered. A one-shot
                         // timer restores the text after 2 seconds. The timer stops and disposes
