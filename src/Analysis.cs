@@ -111,7 +111,7 @@ namespace LanmeLio.CrashAnalyzer
             // cleared as well.
             if (!r.SystemLogOk && !r.AppLogOk)
             {
-                v.Tone = Tone.Bad; v.Glyph = "\uE7BA"; v.Label = "Result"; v.Headline = "Windows logs could not be read";
+                v.Tone = Tone.Bad; v.Glyph = Glyphs.Warning; v.Label = "Result"; v.Headline = "Windows logs could not be read";
                 v.Body = "The app needs the System and Application event logs to find crashes" + (string.IsNullOrEmpty(r.SystemLogError) ? "." : " (" + r.SystemLogError + ").")
                        + " Try Refresh, or open the demo to see what the app shows.";
                 v.Footnote = null; return;
@@ -133,7 +133,7 @@ namespace LanmeLio.CrashAnalyzer
                 }
                 else
                 {
-                    v.Tone = Tone.Good; v.Glyph = "\uE73E"; v.Label = "Result";
+                    v.Tone = Tone.Good; v.Glyph = Glyphs.CheckMark; v.Label = "Result";
                     v.Headline = "No crashes in the last " + r.Days + " days";
                     var fine = Signals(v, false);
                     v.Body = "Windows recorded no blue screens and no unexpected shutdowns."
@@ -156,7 +156,7 @@ namespace LanmeLio.CrashAnalyzer
             // The verdict is Bad at 3 or more crashes in 30 days, or 5 or more overall. Otherwise
             // it is Warn.
             v.Tone = v.Crashes30 >= 3 || v.Crashes >= 5 ? Tone.Bad : Tone.Warn;
-            v.Glyph = v.Mixed ? "\uE7BA" : Causes.Glyph(top.Cause);
+            v.Glyph = v.Mixed ? Glyphs.Warning : Causes.Glyph(top.Cause);
             v.Label = v.Mixed ? "Possible causes" : "Most likely cause";
 
             // A module name is passed only when the top cause is a driver.
@@ -288,8 +288,8 @@ namespace LanmeLio.CrashAnalyzer
                 // exist and reading dumps needs an elevated run that this one isn't.
                 if (first && v.BlueScreens > 0 && r.Dumps == DumpState.NeedsAdmin && !r.Elevated && !r.Demo)
                 {
-                    var a = Make(s.Cause, "\uEA18", "Let the app read the crash dump files", "Crash dumps can name the driver behind each blue screen. Windows only lets administrators open them.");
-                    a.ActionText = "Restart as admin"; a.ActionGlyph = "\uEA18"; a.Kind = FixKind.Admin; list.Add(a);
+                    var a = Make(s.Cause, Glyphs.Shield, "Let the app read the crash dump files", "Crash dumps can name the driver behind each blue screen. Windows only lets administrators open them.");
+                    a.ActionText = "Restart as admin"; a.ActionGlyph = Glyphs.Shield; a.Kind = FixKind.Admin; list.Add(a);
                 }
                 first = false;
             }
@@ -304,11 +304,11 @@ namespace LanmeLio.CrashAnalyzer
             }
             if (r.CrashDumpSetting == 0)
             {
-                var a = Make(Cause.Unknown, "\uE713", "Turn on crash dumps", "Windows is set to save no crash details. Choose \"Automatic memory dump\" in System Properties → Advanced → Startup and Recovery, so future blue screens can be explained.");
-                a.ActionText = "Open settings"; a.ActionGlyph = "\uE8E5"; a.Kind = FixKind.Command; a.Target = "SystemPropertiesAdvanced.exe"; list.Add(a);
+                var a = Make(Cause.Unknown, Glyphs.Settings, "Turn on crash dumps", "Windows is set to save no crash details. Choose \"Automatic memory dump\" in System Properties → Advanced → Startup and Recovery, so future blue screens can be explained.");
+                a.ActionText = "Open settings"; a.ActionGlyph = Glyphs.Open; a.Kind = FixKind.Command; a.Target = "SystemPropertiesAdvanced.exe"; list.Add(a);
             }
-            var guide = Make(Cause.Unknown, "\uE897", "Blue screen guide", "Step-by-step help for blue screens, freezes and random restarts — what each fix does and when to try it.");
-            guide.ActionText = "Read the guide"; guide.ActionGlyph = "\uE774"; guide.Kind = FixKind.Url; guide.Target = SiteLinks.Go("guide", SiteLinks.P("topic", "blue-screen"));
+            var guide = Make(Cause.Unknown, Glyphs.Help, "Blue screen guide", "Step-by-step help for blue screens, freezes and random restarts — what each fix does and when to try it.");
+            guide.ActionText = "Read the guide"; guide.ActionGlyph = Glyphs.Globe; guide.Kind = FixKind.Url; guide.Target = SiteLinks.Go("guide", SiteLinks.P("topic", "blue-screen"));
             list.Add(guide);
             return list;
         }
@@ -388,15 +388,15 @@ namespace LanmeLio.CrashAnalyzer
                     // Only when the configured speed exceeds the base by more than 100 MT/s. For
                     // example, 3600 over 2133 qualifies, but 2400 over 2400 does not.
                     if (hw.RamSpeed > 0 && hw.RamBaseSpeed > 0 && hw.RamSpeed > hw.RamBaseSpeed + 100)
-                        items.Add(Kv("xmp", Make(s.Cause, "\uE713", "Try the default memory speed", "Your RAM runs at " + hw.RamSpeed + " MT/s, above its " + hw.RamBaseSpeed + " MT/s base speed (XMP/EXPO profile). If crashes continue, turn the profile off in the BIOS to see whether it helps.")));
+                        items.Add(Kv("xmp", Make(s.Cause, Glyphs.Settings, "Try the default memory speed", "Your RAM runs at " + hw.RamSpeed + " MT/s, above its " + hw.RamBaseSpeed + " MT/s base speed (XMP/EXPO profile). If crashes continue, turn the profile off in the BIOS to see whether it helps.")));
                     break;
                 case Cause.Disk:
                     items.Add(Kv("disk-app", DiskHealth(s.Cause)));
-                    items.Add(Kv("chkdsk", CopyCommand(s.Cause, "\uE713", "Scan the drive for file system errors", "Open Command Prompt as administrator and run  chkdsk C: /scan  — it checks the file system while Windows keeps running.", "chkdsk C: /scan")));
+                    items.Add(Kv("chkdsk", CopyCommand(s.Cause, Glyphs.Settings, "Scan the drive for file system errors", "Open Command Prompt as administrator and run  chkdsk C: /scan  — it checks the file system while Windows keeps running.", "chkdsk C: /scan")));
                     items.Add(Kv("ssd", Ssd(s.Cause, hw)));
                     break;
                 case Cause.Hardware:
-                    items.Add(Kv("bios", Make(s.Cause, "\uE950", "Remove overclocks and update the BIOS", "Set CPU and memory settings back to default in the BIOS (also undervolts and automatic \"AI\" overclocking) and install the latest BIOS from " + Maker(r) + ". This fixes many WHEA and watchdog crashes.")));
+                    items.Add(Kv("bios", Make(s.Cause, Glyphs.Processor, "Remove overclocks and update the BIOS", "Set CPU and memory settings back to default in the BIOS (also undervolts and automatic \"AI\" overclocking) and install the latest BIOS from " + Maker(r) + ". This fixes many WHEA and watchdog crashes.")));
                     items.Add(Kv("cool", CoolCheck(s.Cause, "Check temperatures under load", "Hardware errors become more likely when the CPU runs hot. Run a short load test and watch the temperatures.")));
                     items.Add(Kv("paste", ThermalPaste(s.Cause)));
                     if (!laptop) items.Add(Kv("psu", Psu(s.Cause, hw, "An unstable power supply can cause hardware errors under load.")));
@@ -405,7 +405,7 @@ namespace LanmeLio.CrashAnalyzer
                     // This looks at every shutdown in the scan, not only those grouped under this
                     // cause.
                     if (r.Incidents.Any(i => i.Kind == IncidentKind.Shutdown && i.DuringSleep))
-                        items.Add(Kv("sleep", Make(s.Cause, "\uE713", "Shutdowns around sleep", "Windows lost power while going to sleep or waking up. Updating the chipset driver and BIOS, or turning off Fast Startup, often helps.")));
+                        items.Add(Kv("sleep", Make(s.Cause, Glyphs.Settings, "Shutdowns around sleep", "Windows lost power while going to sleep or waking up. Updating the chipset driver and BIOS, or turning off Fast Startup, often helps.")));
                     items.Add(Kv("cool", CoolCheck(s.Cause, "Check temperatures under load", "A PC that overheats can switch itself off without a blue screen. Run a short load test and watch the temperatures.")));
                     if (laptop) { items.Add(Kv("battery", Battery(s.Cause, r, hw))); items.Add(Kv("charger", Charger(s.Cause, r))); items.Add(Kv("cooling-pad", CoolingPad(s.Cause, hw))); }
                     else { items.Add(Kv("psu", Psu(s.Cause, hw, "Sudden power-offs under load often come from an ageing or too small power supply. Check that all power cables sit firmly."))); items.Add(Kv("ups", Ups(s.Cause, hw))); }
@@ -420,7 +420,7 @@ namespace LanmeLio.CrashAnalyzer
                     items.Add(Kv("paste", ThermalPaste(s.Cause)));
                     break;
                 case Cause.System:
-                    items.Add(Kv("sfc", CopyCommand(s.Cause, "\uEA18", "Repair Windows system files", "Open Command Prompt as administrator and run  sfc /scannow  then  DISM /Online /Cleanup-Image /RestoreHealth", "sfc /scannow")));
+                    items.Add(Kv("sfc", CopyCommand(s.Cause, Glyphs.Shield, "Repair Windows system files", "Open Command Prompt as administrator and run  sfc /scannow  then  DISM /Online /Cleanup-Image /RestoreHealth", "sfc /scannow")));
                     items.Add(Kv("wu", WindowsUpdate(s.Cause)));
                     items.Add(Kv("disk-app", DiskHealth(s.Cause)));
                     break;
@@ -466,8 +466,8 @@ namespace LanmeLio.CrashAnalyzer
             // The vendor match is exact and case-sensitive. Any other value gets the generic
             // wording.
             string maker = hw.GpuVendor == "NVIDIA" ? "nvidia.com" : hw.GpuVendor == "AMD" ? "amd.com" : hw.GpuVendor == "Intel" ? "intel.com" : "the card maker's website";
-            var f = Make(Cause.Graphics, "\uE7F4", "Update or roll back the graphics driver", detail + "Get the newest driver from " + maker + " or Windows Update. If the crashes started after an update, roll it back: Device Manager → Display adapters → Properties → Driver → Roll Back Driver.");
-            f.ActionText = "Device Manager"; f.ActionGlyph = "\uE8E5"; f.Kind = FixKind.Command; f.Target = "devmgmt.msc";
+            var f = Make(Cause.Graphics, Glyphs.Display, "Update or roll back the graphics driver", detail + "Get the newest driver from " + maker + " or Windows Update. If the crashes started after an update, roll it back: Device Manager → Display adapters → Properties → Driver → Roll Back Driver.");
+            f.ActionText = "Device Manager"; f.ActionGlyph = Glyphs.Open; f.Kind = FixKind.Command; f.Target = "devmgmt.msc";
             return f;
         }
 
@@ -475,44 +475,44 @@ namespace LanmeLio.CrashAnalyzer
         {
             string named = string.IsNullOrEmpty(driver) || Drivers.IsKernel(driver) ? null : driver;
             string desc = named != null ? Drivers.Describe(named) : null;
-            var f = Make(Cause.Driver, "\uE713", named != null ? "Update or roll back " + named : "Update or roll back the driver",
+            var f = Make(Cause.Driver, Glyphs.Settings, named != null ? "Update or roll back " + named : "Update or roll back the driver",
                 named != null
                     ? (desc != null ? named + " is the " + desc + ". " : "") + "Update it from the PC or device maker's website, or roll it back in Device Manager if the crashes started after an update. Windows Update → Advanced options → Optional updates also lists newer drivers."
                     : "Start with devices and software you added or updated shortly before the crashes began. Update their drivers from the maker's website, or roll them back in Device Manager.");
-            f.ActionText = "Device Manager"; f.ActionGlyph = "\uE8E5"; f.Kind = FixKind.Command; f.Target = "devmgmt.msc";
+            f.ActionText = "Device Manager"; f.ActionGlyph = Glyphs.Open; f.Kind = FixKind.Command; f.Target = "devmgmt.msc";
             return f;
         }
 
         static Fix DriverInspector()
         {
-            var f = Make(Cause.Driver, "\uE950", "Find which device a driver file belongs to", "LanmeLio Driver Inspector lists every driver with its device, version and date — handy when a crash names a .sys file.");
-            f.ActionText = "Driver Inspector"; f.ActionGlyph = "\uE774"; f.Kind = FixKind.Url; f.Target = AppInfo.SiteUrl("/apps/driver-inspector");
+            var f = Make(Cause.Driver, Glyphs.Processor, "Find which device a driver file belongs to", "LanmeLio Driver Inspector lists every driver with its device, version and date — handy when a crash names a .sys file.");
+            f.ActionText = "Driver Inspector"; f.ActionGlyph = Glyphs.Globe; f.Kind = FixKind.Url; f.Target = AppInfo.SiteUrl("/apps/driver-inspector");
             return f;
         }
         static Fix WindowsUpdate(Cause c)
         {
-            var f = Make(c, "\uE72C", "Install Windows updates", "Updates often include fixed drivers and fixes for known crash causes. Check Optional updates for driver updates too.");
-            f.ActionText = "Windows Update"; f.ActionGlyph = "\uE8E5"; f.Kind = FixKind.Command; f.Target = "ms-settings:windowsupdate";
+            var f = Make(c, Glyphs.Refresh, "Install Windows updates", "Updates often include fixed drivers and fixes for known crash causes. Check Optional updates for driver updates too.");
+            f.ActionText = "Windows Update"; f.ActionGlyph = Glyphs.Open; f.Kind = FixKind.Command; f.Target = "ms-settings:windowsupdate";
             return f;
         }
 
         static Fix Guide(Cause c, string topic, string title, string detail)
         {
-            var f = Make(c, "\uE897", title, detail);
-            f.ActionText = "Read the guide"; f.ActionGlyph = "\uE774"; f.Kind = FixKind.Url; f.Target = SiteLinks.Go("guide", SiteLinks.P("topic", topic));
+            var f = Make(c, Glyphs.Help, title, detail);
+            f.ActionText = "Read the guide"; f.ActionGlyph = Glyphs.Globe; f.Kind = FixKind.Url; f.Target = SiteLinks.Go("guide", SiteLinks.P("topic", topic));
             return f;
         }
         static Fix MemoryTest(Cause c, string title, string detail)
         {
-            var f = Make(c, "\uE964", title, detail);
-            f.ActionText = "Run memory test"; f.ActionGlyph = "\uE768"; f.Kind = FixKind.Command; f.Target = "mdsched.exe";
+            var f = Make(c, Glyphs.Memory, title, detail);
+            f.ActionText = "Run memory test"; f.ActionGlyph = Glyphs.Play; f.Kind = FixKind.Command; f.Target = "mdsched.exe";
             return f;
         }
         static Fix Ram(Cause c, HardwareInfo hw)
         {
             string used = hw.RamText;
-            var f = Make(c, "\uE7BF", "Replace faulty RAM", "If the memory test finds errors, replace the faulty module or the whole kit." + (used != null ? " This PC uses " + used + "." : ""));
-            f.ActionText = "Find compatible RAM"; f.ActionGlyph = "\uE7BF"; f.Kind = FixKind.Url; f.Primary = true;
+            var f = Make(c, Glyphs.Cart, "Replace faulty RAM", "If the memory test finds errors, replace the faulty module or the whole kit." + (used != null ? " This PC uses " + used + "." : ""));
+            f.ActionText = "Find compatible RAM"; f.ActionGlyph = Glyphs.Cart; f.Kind = FixKind.Url; f.Primary = true;
             var p = SiteLinks.P("type", hw.RamType, "form", hw.RamForm);
             // Parameters are added only when the value is known (greater than 0).
             if (hw.RamSpeed > 0) p["speed"] = hw.RamSpeed.ToString(C);
@@ -523,15 +523,15 @@ namespace LanmeLio.CrashAnalyzer
         }
         static Fix DiskHealth(Cause c)
         {
-            var f = Make(c, "\uEDA2", "Back up, then check the drive's health", "LanmeLio Disk Health reads the drive's own health data (SMART / NVMe) and shows wear and warnings.");
-            f.ActionText = "Disk Health"; f.ActionGlyph = "\uE774"; f.Kind = FixKind.Url; f.Target = AppInfo.SiteUrl("/apps/disk-health");
+            var f = Make(c, Glyphs.HardDrive, "Back up, then check the drive's health", "LanmeLio Disk Health reads the drive's own health data (SMART / NVMe) and shows wear and warnings.");
+            f.ActionText = "Disk Health"; f.ActionGlyph = Glyphs.Globe; f.Kind = FixKind.Url; f.Target = AppInfo.SiteUrl("/apps/disk-health");
             return f;
         }
         static Fix Ssd(Cause c, HardwareInfo hw)
         {
             string used = hw.DiskText;
-            var f = Make(c, "\uE7BF", "Replace a failing drive", "If the drive reports errors, copy your files off it and replace it." + (used != null ? " Your system drive: " + used + "." : ""));
-            f.ActionText = "See SSDs that fit"; f.ActionGlyph = "\uE7BF"; f.Kind = FixKind.Url; f.Primary = true;
+            var f = Make(c, Glyphs.Cart, "Replace a failing drive", "If the drive reports errors, copy your files off it and replace it." + (used != null ? " Your system drive: " + used + "." : ""));
+            f.ActionText = "See SSDs that fit"; f.ActionGlyph = Glyphs.Cart; f.Kind = FixKind.Url; f.Primary = true;
             var p = SiteLinks.P("interface", hw.DiskInterface, "form", hw.DiskForm);
             int gb = hw.DiskGb;
             if (gb > 0)
@@ -551,22 +551,22 @@ namespace LanmeLio.CrashAnalyzer
         }
         static Fix CoolCheck(Cause c, string title, string detail)
         {
-            var f = Make(c, "\uE9CA", title, detail + " LanmeLio Cool Check does this for free.");
-            f.ActionText = "Cool Check"; f.ActionGlyph = "\uE774"; f.Kind = FixKind.Url; f.Target = AppInfo.SiteUrl("/apps/cool-check");
+            var f = Make(c, Glyphs.Temperature, title, detail + " LanmeLio Cool Check does this for free.");
+            f.ActionText = "Cool Check"; f.ActionGlyph = Glyphs.Globe; f.Kind = FixKind.Url; f.Target = AppInfo.SiteUrl("/apps/cool-check");
             return f;
         }
         static Fix ThermalPaste(Cause c)
         {
-            var f = Make(c, "\uE9CA", "Refresh the thermal paste", "Dried-out paste between the processor and its cooler makes it run hot. Fresh paste is cheap and often lowers temperatures noticeably.");
-            f.ActionText = "Find thermal paste"; f.ActionGlyph = "\uE7BF"; f.Kind = FixKind.Url; f.Primary = true;
+            var f = Make(c, Glyphs.Temperature, "Refresh the thermal paste", "Dried-out paste between the processor and its cooler makes it run hot. Fresh paste is cheap and often lowers temperatures noticeably.");
+            f.ActionText = "Find thermal paste"; f.ActionGlyph = Glyphs.Cart; f.Kind = FixKind.Url; f.Primary = true;
             f.Target = SiteLinks.Go("thermal-paste", null);
             return f;
         }
         static Fix CoolingPad(Cause c, HardwareInfo hw)
         {
             // "0.#" prints 15.6 as "15.6" and 14.0 as "14".
-            var f = Make(c, "\uE9CA", "Keep the laptop cool", "Use it on a hard surface and keep the vents free. A cooling pad lowers temperatures during games and long video calls" + (hw.ScreenInches > 0 ? " — pick one for a " + hw.ScreenInches.ToString("0.#", C) + "-inch laptop." : "."));
-            f.ActionText = "Find a cooling pad"; f.ActionGlyph = "\uE7BF"; f.Kind = FixKind.Url; f.Primary = true;
+            var f = Make(c, Glyphs.Fan, "Keep the laptop cool", "Use it on a hard surface and keep the vents free. A cooling pad lowers temperatures during games and long video calls" + (hw.ScreenInches > 0 ? " — pick one for a " + hw.ScreenInches.ToString("0.#", C) + "-inch laptop." : "."));
+            f.ActionText = "Find a cooling pad"; f.ActionGlyph = Glyphs.Cart; f.Kind = FixKind.Url; f.Primary = true;
             f.Target = SiteLinks.Go("cooling-pad", hw.ScreenInches > 0 ? SiteLinks.P("inches", hw.ScreenInches.ToString("0.#", C)) : null);
             return f;
         }
@@ -578,8 +578,8 @@ namespace LanmeLio.CrashAnalyzer
                 string build = !string.IsNullOrEmpty(hw.CpuName) && !string.IsNullOrEmpty(hw.GpuName) && hw.GpuVendor != "Intel" ? "A PC with " + Article(hw.CpuName) + " and " + Article(hw.GpuName) : "A PC like this";
                 watts = " " + build + " usually needs a good " + hw.PsuWatts + " W unit (rough estimate).";
             }
-            var f = Make(c, "\uE945", "Make sure the power supply keeps up", lead + watts);
-            f.ActionText = "Find a power supply"; f.ActionGlyph = "\uE7BF"; f.Kind = FixKind.Url; f.Primary = true;
+            var f = Make(c, Glyphs.Lightning, "Make sure the power supply keeps up", lead + watts);
+            f.ActionText = "Find a power supply"; f.ActionGlyph = Glyphs.Cart; f.Kind = FixKind.Url; f.Primary = true;
             f.Target = SiteLinks.Go("psu", hw.PsuWatts > 0 ? SiteLinks.P("watts", hw.PsuWatts.ToString(C)) : null);
             return f;
         }
@@ -596,15 +596,15 @@ namespace LanmeLio.CrashAnalyzer
         }
         static Fix Ups(Cause c, HardwareInfo hw)
         {
-            var f = Make(c, "\uE83E", "Protect the PC from power cuts", "If the lights flicker or the power drops, a UPS keeps the PC running long enough to save your work and shut down safely." + (hw.LoadWatts > 0 ? " This PC can draw about " + hw.LoadWatts + " W under full load." : ""));
-            f.ActionText = "Find a UPS"; f.ActionGlyph = "\uE7BF"; f.Kind = FixKind.Url; f.Primary = true;
+            var f = Make(c, Glyphs.Plug, "Protect the PC from power cuts", "If the lights flicker or the power drops, a UPS keeps the PC running long enough to save your work and shut down safely." + (hw.LoadWatts > 0 ? " This PC can draw about " + hw.LoadWatts + " W under full load." : ""));
+            f.ActionText = "Find a UPS"; f.ActionGlyph = Glyphs.Cart; f.Kind = FixKind.Url; f.Primary = true;
             f.Target = SiteLinks.Go("ups", hw.LoadWatts > 0 ? SiteLinks.P("watts", hw.LoadWatts.ToString(C)) : null);
             return f;
         }
         static Fix Battery(Cause c, ScanResult r, HardwareInfo hw)
         {
-            var f = Make(c, "\uE850", "Check the battery", "A worn battery can make a laptop switch off suddenly, often well before it shows 0%." + (hw.BatteryWh > 0 ? " Original capacity: " + hw.BatteryWh.ToString("0", C) + " Wh." : ""));
-            f.ActionText = "Find a battery"; f.ActionGlyph = "\uE7BF"; f.Kind = FixKind.Url; f.Primary = true;
+            var f = Make(c, Glyphs.Battery, "Check the battery", "A worn battery can make a laptop switch off suddenly, often well before it shows 0%." + (hw.BatteryWh > 0 ? " Original capacity: " + hw.BatteryWh.ToString("0", C) + " Wh." : ""));
+            f.ActionText = "Find a battery"; f.ActionGlyph = Glyphs.Cart; f.Kind = FixKind.Url; f.Primary = true;
             var p = SiteLinks.Machine(r.Machine);
             if (hw.BatteryWh > 0) p["wh"] = hw.BatteryWh.ToString("0", C);
             f.Target = SiteLinks.Go("battery", p);
@@ -612,15 +612,15 @@ namespace LanmeLio.CrashAnalyzer
         }
         static Fix Charger(Cause c, ScanResult r)
         {
-            var f = Make(c, "\uE83E", "Use a charger with enough power", "A weak, damaged or third-party charger may not keep up under load. Use one with at least the original wattage.");
-            f.ActionText = "Find a charger"; f.ActionGlyph = "\uE7BF"; f.Kind = FixKind.Url; f.Primary = true;
+            var f = Make(c, Glyphs.Plug, "Use a charger with enough power", "A weak, damaged or third-party charger may not keep up under load. Use one with at least the original wattage.");
+            f.ActionText = "Find a charger"; f.ActionGlyph = Glyphs.Cart; f.Kind = FixKind.Url; f.Primary = true;
             f.Target = SiteLinks.Go("charger", SiteLinks.Machine(r.Machine));
             return f;
         }
         static Fix CopyCommand(Cause c, string glyph, string title, string detail, string command)
         {
             var f = Make(c, glyph, title, detail);
-            f.ActionText = "Copy command"; f.ActionGlyph = "\uE8C8"; f.Kind = FixKind.Copy; f.Target = command;
+            f.ActionText = "Copy command"; f.ActionGlyph = Glyphs.Copy; f.Kind = FixKind.Copy; f.Target = command;
             return f;
         }
     }

@@ -67,11 +67,11 @@ namespace LanmeLio.CrashAnalyzer {
                 + "in what the app shows and exports. Shopping and guide links open lanmelio.com in your browser with only part details "
                 + "such as RAM type or SSD size and your PC model.";
 
-            AddHeaderButton("Refresh", "\uE72C", ButtonKind.Secondary, "Read the logs again (F5)", Start);
-            demoButton = AddHeaderButton(demo ? "My PC" : "Demo", demo ? "\uE7F8" : "\uE768", ButtonKind.Secondary, "Switch between sample data and this PC", ToggleDemo);
-            exportButton = AddHeaderButton("Export", "\uE74E", ButtonKind.Secondary, "Save an HTML report (user names are masked)", Export);
+            AddHeaderButton("Refresh", Glyphs.Refresh, ButtonKind.Secondary, "Read the logs again (F5)", Start);
+            demoButton = AddHeaderButton(demo ? "My PC" : "Demo", demo ? Glyphs.Computer : Glyphs.Play, ButtonKind.Secondary, "Switch between sample data and this PC", ToggleDemo);
+            exportButton = AddHeaderButton("Export", Glyphs.Save, ButtonKind.Secondary, "Save an HTML report (user names are masked)", Export);
             if (!Collector.IsElevated()) {
-                AddHeaderButton("Run as admin", "\uEA18", ButtonKind.Secondary, "Restart as administrator to read crash dump files", RestartAsAdmin);
+                AddHeaderButton("Run as admin", Glyphs.Shield, ButtonKind.Secondary, "Restart as administrator to read crash dump files", RestartAsAdmin);
             }
             AddStandardButtons("/apps/crash-analyzer");
 
@@ -127,7 +127,7 @@ namespace LanmeLio.CrashAnalyzer {
 
         private void ToggleDemo() {
             demo = !demo;
-            demoButton.Glyph = demo ? "\uE7F8" : "\uE768";
+            demoButton.Glyph = demo ? Glyphs.Computer : Glyphs.Play;
             Header.Relabel(demoButton, demo ? "My PC" : "Demo");
             Start();
         }
@@ -152,8 +152,8 @@ namespace LanmeLio.CrashAnalyzer {
                 KitProgram.LogError(ex);
                 SetSubtitle("Something went wrong");
                 MessageCard msg = ShowMessage(Tone.Bad, "Could not read the crash logs", ex.Message);
-                msg.AddAction("Try again", ButtonKind.Primary, "\uE72C", Start);
-                msg.AddAction("Show demo", ButtonKind.Secondary, "\uE768", ShowDemo);
+                msg.AddAction("Try again", ButtonKind.Primary, Glyphs.Refresh, Start);
+                msg.AddAction("Show demo", ButtonKind.Secondary, Glyphs.Play, ShowDemo);
                 ContentReady();
             });
         }
@@ -391,10 +391,10 @@ namespace LanmeLio.CrashAnalyzer {
                         // timer restores the text after 2 seconds. The timer stops and disposes
                         // itself on its first tick, and it skips re-rendering once the window is
                         // disposed.
-                        f.ActionText = "Copied"; f.ActionGlyph = "\uE73E";
+                        f.ActionText = "Copied"; f.ActionGlyph = Glyphs.CheckMark;
                         RenderFixes(); Relayout();
                         Timer t = new Timer(); t.Interval = 2000;
-                        t.Tick += (s, e) => { t.Stop(); t.Dispose(); f.ActionText = old; f.ActionGlyph = "\uE8C8"; if (!IsDisposed) { RenderFixes(); Relayout(); } };
+                        t.Tick += (s, e) => { t.Stop(); t.Dispose(); f.ActionText = old; f.ActionGlyph = Glyphs.Copy; if (!IsDisposed) { RenderFixes(); Relayout(); } };
                         t.Start();
                     } catch (ExternalException) { } catch (System.Threading.ThreadStateException) { }
                     break;
@@ -541,7 +541,7 @@ namespace LanmeLio.CrashAnalyzer {
             }
             foreach (KeyValuePair<string, string> e in Explain.EventExplanations(r)) {
                 Item it = new Item(Tone.Neutral, e.Key, e.Value);
-                it.Glyph = "\uE946";
+                it.Glyph = Glyphs.Info;
                 items.Add(it);
             }
             if (items.Count == 0) {
