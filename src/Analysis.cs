@@ -10,7 +10,7 @@ namespace LanmeLio.CrashAnalyzer
         /// Used wherever numbers or dates are formatted, so link parameters and text don't change
         /// with the user's locale.
         /// </summary>
-        static readonly System.Globalization.CultureInfo C = System.Globalization.CultureInfo.InvariantCulture;
+        static readonly CultureInfo C = CultureInfo.InvariantCulture;
 
         // Blue screens weigh 3, unexpected shutdowns 2, fatal hardware errors 3, and the soft signals
         // (resets, corrected errors, disk warnings) are capped at a small amount.
@@ -53,7 +53,7 @@ namespace LanmeLio.CrashAnalyzer
                         break;
                     case IncidentKind.DriverReset:
                         // Capped: hundreds of recoveries must not drown out one clean crash.
-                        s.SignalWeight = System.Math.Min(2.0, s.SignalWeight + 0.5 * i.Count); s.Resets += i.Count; v.Resets += i.Count;
+                        s.SignalWeight = Math.Min(2.0, s.SignalWeight + 0.5 * i.Count); s.Resets += i.Count; v.Resets += i.Count;
                         // One reset incident bundles i.Count resets, so the recent count is taken
                         // per timestamp rather than per incident.
                         v.Resets30 += i.Times.Count(t => t >= d30);
@@ -61,14 +61,14 @@ namespace LanmeLio.CrashAnalyzer
                         break;
                     case IncidentKind.HardwareWarning:
                         // Each corrected hardware error adds 0.25, so six of them hit the 1.5 cap.
-                        s.SignalWeight = System.Math.Min(1.5, s.SignalWeight + 0.25 * i.Count); s.HwWarnings += i.Count; v.HwWarnings += i.Count;
+                        s.SignalWeight = Math.Min(1.5, s.SignalWeight + 0.25 * i.Count); s.HwWarnings += i.Count; v.HwWarnings += i.Count;
                         AddComponent(s, i.Component, i.Count);
                         break;
                     case IncidentKind.DiskWarning:
                         // A "File system corruption" warning adds 1.0 and any other disk warning
                         // adds 0.5, up to 3.0. Three corruption events, or six other warnings,
                         // reach the cap.
-                        s.SignalWeight = System.Math.Min(3.0, s.SignalWeight + (i.Component == "File system corruption" ? 1.0 : 0.5) * i.Count);
+                        s.SignalWeight = Math.Min(3.0, s.SignalWeight + (i.Component == "File system corruption" ? 1.0 : 0.5) * i.Count);
                         s.DiskWarnings += i.Count; v.DiskWarnings += i.Count;
                         AddComponent(s, i.Component, i.Count);
                         break;

@@ -30,7 +30,7 @@ namespace LanmeLio.CrashAnalyzer
                     Manufacturer = "ASUSTeK COMPUTER INC.", Model = "ROG Strix G15CK", ProductCode = "G15CK",
                     OsName = "Microsoft Windows 11 Home", OsBuild = 22631, OsDisplayVersion = "23H2",
                     CpuName = "Intel Core i7-10700K @ 3.80GHz", CpuCores = 8, CpuThreads = 16,
-                    TotalRamBytes = 16l * 1024 * 1024 * 1024,
+                    TotalRamBytes = 16L * 1024 * 1024 * 1024,
                 },
             };
 
@@ -40,7 +40,7 @@ namespace LanmeLio.CrashAnalyzer
                 GpuVendor = "NVIDIA", GpuDriverVersion = "31.0.15.5222",
                 GpuDriverDate = new DateTime(2024, 3, 12), GpuKernelDriver = "nvlddmkm.sys",
                 RamType = "DDR4", RamForm = "dimm", RamSpeed = 3200, RamBaseSpeed = 2133,
-                RamModules = 2, RamModuleGb = 8, RamTotalBytes = 16l * 1024 * 1024 * 1024,
+                RamModules = 2, RamModuleGb = 8, RamTotalBytes = 16L * 1024 * 1024 * 1024,
                 DiskInterface = "nvme", DiskForm = "m2-2280", DiskMedia = "ssd",
                 DiskBytes = 1000204886016L, SystemDiskNumber = 0,
             };
@@ -177,7 +177,7 @@ namespace LanmeLio.CrashAnalyzer
             var inc = new Incident
             {
                 Kind = IncidentKind.DriverReset, Time = times[0], Count = times.Length,
-                Driver = "nvlddmkm.sys", StopCode = 321, Cause = Cause.Graphics,
+                Driver = "nvlddmkm.sys", StopCode = 0x141, Cause = Cause.Graphics,
             };
             inc.Times.AddRange(times);
             inc.AddSource("Display 4101");

@@ -335,14 +335,13 @@ namespace LanmeLio.CrashAnalyzer
                 foreach (var layout in is64 ? new[] { new[] { 56, 72 }, new[] { 48, 64 }, new[] { 64, 80 } }
                                            : new[] { new[] { 28, 36 }, new[] { 24, 32 }, new[] { 32, 40 } })
                 {
-                    int sz = esz;
                     // The size field must fit inside one descriptor of this size.
-                    if (layout[1] + 4 > sz) continue;
+                    if (layout[1] + 4 > esz) continue;
                     var modules = new List<Module>();
                     int found = 0;
                     for (long i = 0; i < unloadedCount; i++)
                     {
-                        int off = (int)(unloadedOff + i * sz);
+                        int off = (int)(unloadedOff + i * esz);
                         ulong start = is64 ? U64(all, off + layout[0]) : U32(all, off + layout[0]);
                         uint size = U32(all, off + layout[1]);
                         // Plausible means a kernel-space base, 4 KiB aligned, with a size from 4

@@ -194,7 +194,7 @@ namespace LanmeLio.CrashAnalyzer
                 if (wcm <= 0 || hcm <= 0) continue;
                 // Example: a 34 x 19 cm panel is sqrt(1517) = 38.95 cm, or 15.33 in, which snaps
                 // to 15.6.
-                double inches = Math.Sqrt((double)(wcm * wcm + hcm * hcm)) / 2.54;
+                double inches = Math.Sqrt(wcm * wcm + hcm * hcm) / 2.54;
                 double[] sizes = { 11.6, 12.5, 13.3, 14, 15.6, 16, 17.3, 18 };
                 double best = sizes.OrderBy(s => Math.Abs(s - inches)).First();
                 // Only the first row with a usable size is judged. If it is 1.2 in or more from

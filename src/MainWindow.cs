@@ -509,9 +509,9 @@ namespace LanmeLio.CrashAnalyzer {
             // series.
             Func<double[], double[]> gaps = a => a.Select(x => x > 0 ? x : double.NaN).ToArray();
             weeklyChart.SetData(new ChartSeries[] {
-                new ChartSeries("Blue screens", Palette.Red, gaps.Invoke(bsod)),
-                new ChartSeries("Shutdowns", Palette.Amber, gaps.Invoke(stops)),
-                new ChartSeries("Driver resets", Palette.Indigo, gaps.Invoke(resets))
+                new ChartSeries("Blue screens", Palette.Red, gaps(bsod)),
+                new ChartSeries("Shutdowns", Palette.Amber, gaps(stops)),
+                new ChartSeries("Driver resets", Palette.Indigo, gaps(resets))
             }, weekLabels);
         }
 
