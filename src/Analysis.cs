@@ -20,14 +20,14 @@ namespace LanmeLio.CrashAnalyzer
             var stats = new Dictionary<Cause, CauseStat>();
             // Creates a CauseStat the first time a cause is seen, so each cause has exactly one
             // entry.
-            Func<Cause, CauseStat> S = c => { CauseStat s; if (!stats.TryGetValue(c, out s)) { s = new CauseStat(c); stats[c] = s; } return s; };
+            Func<Cause, CauseStat> statOf = c => { CauseStat s; if (!stats.TryGetValue(c, out s)) { s = new CauseStat(c); stats[c] = s; } return s; };
             // The 30-day window is measured from the scan's own time r.Now. An incident exactly 30
             // days old still counts as recent (>=).
             var d30 = r.Now.AddDays(-30);
 
             foreach (var i in r.Incidents)
             {
-                var s = S(i.Cause);
+                var s = statOf(i.Cause);
                 // Keeps the newest incident of any kind. It is the last tie-breaker when causes
                 // are sorted.
                 if (i.Time > s.Last) s.Last = i.Time;

@@ -152,10 +152,10 @@ namespace LanmeLio.CrashAnalyzer
                 object dl;
                 if (p.TryGetValue("DriveLetter", out dl) && dl != null)
                 {
-                    string L = Convert.ToString(dl, CultureInfo.InvariantCulture);
+                    string driveLetter = Convert.ToString(dl, CultureInfo.InvariantCulture);
                     // Partitions without a letter can report a NUL character, which is skipped
                     // here.
-                    if (L.Length > 0 && L[0] != '\0' && string.Equals(L.Substring(0, 1), letter, StringComparison.OrdinalIgnoreCase))
+                    if (driveLetter.Length > 0 && driveLetter[0] != '\0' && string.Equals(driveLetter.Substring(0, 1), letter, StringComparison.OrdinalIgnoreCase))
                     { diskNo = (int)(Wmi.Long(p, "DiskNumber") ?? -1); break; }
                 }
             }

@@ -97,8 +97,8 @@ namespace LanmeLio.CrashAnalyzer
                 b.Time = e.Time;
                 b.Code = (uint)code;
                 b.P = new ulong[] {
-                    U(e.GetLong("BugcheckParameter1")), U(e.GetLong("BugcheckParameter2")),
-                    U(e.GetLong("BugcheckParameter3")), U(e.GetLong("BugcheckParameter4")) };
+                    Unsigned(e.GetLong("BugcheckParameter1")), Unsigned(e.GetLong("BugcheckParameter2")),
+                    Unsigned(e.GetLong("BugcheckParameter3")), Unsigned(e.GetLong("BugcheckParameter4")) };
                 b.Source = "Kernel-Power 41";
                 b.IsKp41 = true;
                 bugs.Add(b);
@@ -798,7 +798,7 @@ namespace LanmeLio.CrashAnalyzer
                 System.Globalization.CultureInfo.InvariantCulture, out v) ? v : 0UL;
         }
 
-        static ulong U(long? v)
+        static ulong Unsigned(long? v)
         {
             // Negative values keep their bit pattern, e.g. -1 becomes 0xFFFFFFFFFFFFFFFF.
             return v == null ? 0UL : (ulong)v.Value;

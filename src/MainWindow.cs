@@ -171,8 +171,8 @@ namespace LanmeLio.CrashAnalyzer {
                 expanded.Clear();
                 showAll = false;
                 if (r.Demo) {
-                    Incident ko = r.Incidents.FirstOrDefault(i => i.Kind == IncidentKind.BlueScreen);
-                    if (ko != null) expanded.Add(ko);
+                    Incident firstBlueScreen = r.Incidents.FirstOrDefault(i => i.Kind == IncidentKind.BlueScreen);
+                    if (firstBlueScreen != null) expanded.Add(firstBlueScreen);
                 }
             }
 
