@@ -32,7 +32,7 @@ namespace LanmeLio.CrashAnalyzer
         {
             public DateTime Time;
             public uint Code;
-            public ulong[] P;
+            public ulong[] Params;
             public string Source;
             public string Dump;
             public bool IsKp41;
@@ -41,7 +41,7 @@ namespace LanmeLio.CrashAnalyzer
             public bool HasParams
             {
                 // All-zero params count as none, so they can neither force nor block a merge.
-                get { return P != null && P.Length == 4 && P.Any(x => x != 0); }
+                get { return Params != null && Params.Length == 4 && Params.Any(x => x != 0); }
             }
         }
 
@@ -67,7 +67,7 @@ namespace LanmeLio.CrashAnalyzer
                 var b = new BugRec();
                 b.Time = e.Time;
                 b.Code = (uint)ParseHex(m.Groups[1].Value);
-                b.P = new ulong[] {
+                b.Params = new ulong[] {
                     ParseHex(m.Groups[2].Value), ParseHex(m.Groups[3].Value),
                     ParseHex(m.Groups[4].Value), ParseHex(m.Groups[5].Value) };
                 b.Source = "System log (BugCheck 1001)";
@@ -96,7 +96,7 @@ namespace LanmeLio.CrashAnalyzer
                 var b = new BugRec();
                 b.Time = e.Time;
                 b.Code = (uint)code;
-                b.P = new ulong[] {
+                b.Params = new ulong[] {
                     Unsigned(e.GetLong("BugcheckParameter1")), Unsigned(e.GetLong("BugcheckParameter2")),
                     Unsigned(e.GetLong("BugcheckParameter3")), Unsigned(e.GetLong("BugcheckParameter4")) };
                 b.Source = "Kernel-Power 41";
@@ -117,7 +117,7 @@ namespace LanmeLio.CrashAnalyzer
                 var b = new BugRec();
                 b.Time = w.Time;
                 b.Code = (uint)code;
-                b.P = new ulong[] {
+                b.Params = new ulong[] {
                     ParseHex(w.At(6)), ParseHex(w.At(7)), ParseHex(w.At(8)), ParseHex(w.At(9)) };
                 b.Source = "Windows Error Reporting";
                 var dm = DumpName.Match(w.At(15) ?? "");
@@ -141,7 +141,7 @@ namespace LanmeLio.CrashAnalyzer
                 var b = new BugRec();
                 b.Time = d.Time;
                 b.Code = d.Code;
-                b.P = d.Params;
+                b.Params = d.Params;
                 b.Source = "Crash dump";
                 b.Dump = d.FileName;
                 b.Info = d;
@@ -222,7 +222,7 @@ namespace LanmeLio.CrashAnalyzer
                     const double win = 3; // days
                     bool sameDump = b.Dump != null && i.DumpFile != null &&
                         String.Equals(b.Dump, i.DumpFile, StringComparison.OrdinalIgnoreCase);
-                    bool sameParams = b.HasParams && i.HasParams && b.P.SequenceEqual(i.Params);
+                    bool sameParams = b.HasParams && i.HasParams && b.Params.SequenceEqual(i.Params);
                     bool close = i.Times.Any(t => Math.Abs((t - b.Time).TotalDays) <= win);
 
                     // Records a few hours apart still describe one crash when they
@@ -258,7 +258,7 @@ namespace LanmeLio.CrashAnalyzer
                 // later dump's suspect driver replaces an earlier one.
                 if (!match.HasParams && b.HasParams)
                 {
-                    match.Params = b.P;
+                    match.Params = b.Params;
                 }
                 if (match.DumpFile == null && b.Dump != null)
                 {
